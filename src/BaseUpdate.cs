@@ -1,0 +1,15 @@
+namespace JaldeMex.SesuBrick.DAD
+{
+    /// <summary>
+    /// BaseUpdate
+    /// </summary>
+    public class BaseUpdate
+    {
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public BaseUpdate()
+        {
+        }
+    }
+}
