@@ -1248,48 +1248,48 @@ namespace JaldeMex.SesuBrick.DAD
                         DownloadProgress.Invoke(this, dpeaSignFailed);
                     }
                 }
+            }
 
-                //--- if there's no problem then raise the event for everybody ------
-                if (DownloadProgress != null)
+            //--- if there's no problem then raise the event for everybody ------
+            if (DownloadProgress != null)
+            {
+                if (!_downloadCancelRequested & isDasDownloadInSuccess)
                 {
-                    if (!_downloadCancelRequested & isDasDownloadInSuccess)
-                    {
-                        var dpeaEnd = new DownloadProgressEventArgs(DownloadStage.DAD_DOWNLOAD_END, -1, -1, null);
-                        DownloadProgress.Invoke(this, dpeaEnd);
-                    }
-
-                    //--- finally we must inform about ending ----------------------
-                    var dpeaOverallEnd = new DownloadProgressEventArgs(DownloadStage.WORKER_ENDING, -1, -1, null);
-
-                    if (_downloadCancelRequested)
-                    {
-                        dpeaOverallEnd.SetStage(DownloadStage.WORKER_DOWNLOAD_CANCELLED);
-                        _downloadCancelRequested = false;
-                        isDasDownloadInSuccess = false;
-                        DownloadProgress.Invoke(this, dpeaOverallEnd);
-                    }
-                    else if (!_executeAfterDownload)
-                    {
-                        DownloadProgress.Invoke(this, dpeaOverallEnd);
-                    }
-                    else
-                    {
-                        Log.Debug("DownloadBrick library already did execute the file");
-                    }
+                    var dpeaEnd = new DownloadProgressEventArgs(DownloadStage.DAD_DOWNLOAD_END, -1, -1, null);
+                    DownloadProgress.Invoke(this, dpeaEnd);
                 }
 
-                //--- if wanted start the downloaded file -----
-                if (_executeAfterDownload)
-                {
-                    Log.Debug("Checking integrity of the downloaded file");
-                    if (_engine.IntegrityCheck(LastTriedDownloadPath))
-                    {
-                        StartDownloadedFile();
-                        return;
-                    }
+                //--- finally we must inform about ending ----------------------
+                var dpeaOverallEnd = new DownloadProgressEventArgs(DownloadStage.WORKER_ENDING, -1, -1, null);
 
-                    Log.Error("Hash / signature comparison failed");
+                if (_downloadCancelRequested)
+                {
+                    dpeaOverallEnd.SetStage(DownloadStage.WORKER_DOWNLOAD_CANCELLED);
+                    _downloadCancelRequested = false;
+                    isDasDownloadInSuccess = false;
+                    DownloadProgress.Invoke(this, dpeaOverallEnd);
                 }
+                else if (!_executeAfterDownload)
+                {
+                    DownloadProgress.Invoke(this, dpeaOverallEnd);
+                }
+                else
+                {
+                    Log.Debug("DownloadBrick library already did execute the file");
+                }
+            }
+
+            //--- if wanted start the downloaded file -----
+            if (_executeAfterDownload && isDasDownloadInSuccess)
+            {
+                Log.Debug("Checking integrity of the downloaded file");
+                if (_engine.IntegrityCheck(LastTriedDownloadPath))
+                {
+                    StartDownloadedFile();
+                    return;
+                }
+
+                Log.Error("Hash / signature comparison failed");
             }
         }
 
