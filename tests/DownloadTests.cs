@@ -121,7 +121,8 @@ namespace JaldeMex.SesuBrick.DAD.Tests
             WaitForClosingStage();
 
             Assert.Equal("DAD_DOWNLOAD_END DAD_EXECUTION_START WORKER_ENDING", Stages(_events.Count(e => e.Stage == DownloadStage.DAD_DOWNLOADING)));
-            Assert.False(update.IsDownloadBusy);
+            // The brick lets go of the process only after the closing stage's handlers return.
+            Assert.True(SpinWait.SpinUntil(() => !update.IsDownloadBusy, TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
