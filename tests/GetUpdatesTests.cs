@@ -57,7 +57,7 @@ namespace JaldeMex.SesuBrick.DAD.Tests
             var ids = Ids();
 
             Assert.Contains("released", ids);
-            foreach (var id in new[] { "other-product", "tampered", "expired", "not-yet-available", "other-architecture", "unsupported-media", "preproduction", "condition-unknown-kind", "rollout" })
+            foreach (var id in new[] { "other-product", "tampered", "expired", "not-yet-available", "other-architecture", "unsupported-media", "preproduction", "condition-unknown-kind", "rollout", "revoked" })
             {
                 Assert.DoesNotContain(id, ids);
             }

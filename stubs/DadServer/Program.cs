@@ -1,9 +1,10 @@
 // Stand-in for the maker's DAD server. Serves, with TLS on 127.0.0.1:443 for every host name the
 // brick calls, the nodes of its data folders (filtered by state and product), their metadata
 // signed at start by the signing certificate of stubs/pki, the certificates and signed revocation
-// lists of that PKI, and the update files of the data folders.
+// lists of that PKI (the signing certificate's list revokes the signatures of the entries marked
+// Revoked), and the update files of the data folders.
 // Usage: DadServer PKI_FOLDER DATA_FOLDER... ; a data folder holds COLLECTION.json files of
-// entries (State, Products, Node) and a files/ folder served under /download/.
+// entries (State, Products, Revoked, Node) and a files/ folder served under /download/.
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Security.Claims;
@@ -82,11 +83,16 @@ app.MapGet("/signature/certificates/{thumbprint}", (string thumbprint) => Json(F
 app.MapGet("/signature/certificates", (string subject) => Json(certificates.FirstOrDefault(certificate => certificate.SubjectName.Name == subject)?.RawData));
 app.MapGet("/signature/revocation-lists/{thumbprint}", (string thumbprint) =>
 {
-    if (Find(thumbprint) == null)
+    var certificate = Find(thumbprint);
+    if (certificate == null)
     {
         return Results.NotFound();
     }
     var list = new RevocationList();
+    if (certificate.Thumbprint == signer.Thumbprint)
+    {
+        list.RevokedSignatures.AddRange(collections.Values.SelectMany(entries => entries).Where(entry => entry.Revoked).Select(entry => entry.Node.Signatures[MetadataSignatureKey]));
+    }
     list.Signatures[RevocationSignatureKey] = Sign(root, new PayloadGenerator().GeneratePayload(list, revocationPolicy));
     return Json(list);
 });
@@ -106,6 +112,8 @@ class Entry
     public NodeState State { get; set; }
 
     public List<Product> Products { get; set; } = new List<Product>();
+
+    public bool Revoked { get; set; }
 
     public Node Node { get; set; }
 }
