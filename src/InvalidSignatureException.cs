@@ -61,7 +61,10 @@ namespace JaldeMex.SesuBrick.DAD
         /// <param name="streamingContext">Streaming context</param>
         protected InvalidSignatureException(SerializationInfo serializationInfo, StreamingContext streamingContext)
             : base(serializationInfo, streamingContext)
-        {}
+        {
+            ExpectedSignature = serializationInfo.GetString(nameof(ExpectedSignature));
+            CalculatedSignature = serializationInfo.GetString(nameof(CalculatedSignature));
+        }
 
         /// <summary>
         /// Populates the serialization info with the data of this exception.
@@ -71,10 +74,9 @@ namespace JaldeMex.SesuBrick.DAD
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            // Only the base data is written, so ExpectedSignature and CalculatedSignature are not
-            // serialized. After deserialization they are null, though the message still contains
-            // them when this constructor built it.
             base.GetObjectData(info, context);
+            info.AddValue(nameof(ExpectedSignature), ExpectedSignature);
+            info.AddValue(nameof(CalculatedSignature), CalculatedSignature);
         }
 
         /// <summary>

@@ -1192,6 +1192,23 @@ namespace JaldeMex.SesuBrick.DAD
             {
                 var dpeaDoubleEnd = new DownloadProgressEventArgs(DownloadStage.DAD_DOWNLOADING, _engine.DownloadedFileSizeInBytes, _engine.TotalFileSizeInBytes, null);
                 DownloadProgress?.Invoke(this, dpeaDoubleEnd);
+
+                // The engine saves the file under the last segment of its address; it is moved to
+                // the file name asked for, which the checks and the execution below use.
+                var downloadedPath = Path.Combine(Path.GetDirectoryName(LastTriedDownloadPath), Path.GetFileName(_downloadUri.LocalPath));
+                if (!string.Equals(downloadedPath, LastTriedDownloadPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    try
+                    {
+                        File.Delete(LastTriedDownloadPath);
+                        File.Move(downloadedPath, LastTriedDownloadPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "Exception while moving the downloaded file to " + LastTriedDownloadPath);
+                        isDasDownloadInSuccess = false;
+                    }
+                }
             }
 
             //--- check if any exception occurred during the last download ------
@@ -1269,7 +1286,7 @@ namespace JaldeMex.SesuBrick.DAD
                     isDasDownloadInSuccess = false;
                     DownloadProgress.Invoke(this, dpeaOverallEnd);
                 }
-                else if (!_executeAfterDownload)
+                else if (!_executeAfterDownload || !isDasDownloadInSuccess)
                 {
                     DownloadProgress.Invoke(this, dpeaOverallEnd);
                 }
@@ -1497,9 +1514,8 @@ namespace JaldeMex.SesuBrick.DAD
                 finally
                 {
                     hashAlgorithm.Dispose();
+                    fs.Close();
                 }
-
-                fs.Close();
             }
             catch (Exception ex)
             {

@@ -54,7 +54,7 @@ namespace JaldeMex.SesuBrick.DAD
     /// </summary>
     /// <param name="serializationInfo">serializationInfo</param>
     /// <param name="streamingContext">streamingContext</param>
-    protected NoConnectionException(SerializationInfo serializationInfo, StreamingContext streamingContext) : base(serializationInfo, streamingContext) { }
+    protected NoConnectionException(SerializationInfo serializationInfo, StreamingContext streamingContext) : base(serializationInfo, streamingContext) { Server = serializationInfo.GetString(nameof(Server)); }
 
     /// <summary>
     /// overiding the GetObjectData of Exception to allow remoting serilaisation
@@ -62,9 +62,8 @@ namespace JaldeMex.SesuBrick.DAD
     [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, SerializationFormatter = true)]
     public override void GetObjectData(SerializationInfo info, StreamingContext context)
     {
-      // Server is not written into the SerializationInfo here, so after remoting or serialization
-      // the copy keeps the message but Server is null.
       base.GetObjectData(info, context);
+      info.AddValue(nameof(Server), Server);
     }
   }
 }

@@ -13,6 +13,7 @@ using SE.DAD.Core.Common.Models;
 using SE.DAD.SESU.Common;
 using SE.DAD.SESU.Common.Models;
 using SE.DAD.SESU.Common.Models.SearchFilters;
+using System.Net;
 using System.Net.Http;
 using SE.DAD.Core.Common.Models.SearchFilters;
 
@@ -39,9 +40,14 @@ namespace JaldeMex.SesuBrick.DAD
         private ApiClient _sesuClient;
 
         /// <summary>
+        /// HTTP client under the api client, disposed with it
+        /// </summary>
+        private HttpClient _httpClient;
+
+        /// <summary>
         /// API interface
         /// </summary>
-        private static CollectionApi _sesuApi;
+        private CollectionApi _sesuApi;
 
         /// <summary>
         /// Flag to treat windows CE updates as any other update.
@@ -53,7 +59,7 @@ namespace JaldeMex.SesuBrick.DAD
         /// </summary>
         public SesuConnect()
         {
-            CreateInstance();
+            CreateInstance(GetServerUrl(NotificationServer.FromRegistry));
         }
 
         /// <summary>
@@ -65,24 +71,31 @@ namespace JaldeMex.SesuBrick.DAD
             set
             {
                 _sesuProxyDescription = value;
-                // The proxy is stored before the client is rebuilt. CreateInstance makes a new
-                // HttpClient without reading this field, so the setter only forces a fresh client.
+                // The proxy is stored before the client is rebuilt, on the same server, so that
+                // CreateInstance hands it to the new HttpClient.
+                string serverUrl = _httpClient.BaseAddress.ToString();
                 ClearInstance();
-                CreateInstance();
+                CreateInstance(serverUrl);
             }
         }
 
         /// <summary>
         /// Called by contstructors
         /// </summary>
-        private void CreateInstance()
+        /// <param name="serverUrl">Server the client sends its requests to.</param>
+        private void CreateInstance(string serverUrl)
         {
-            // The client's base address always comes from the registry choice, whatever server a
-            // later GetUpdates call is given. A failed registry read falls back to production
-            // inside GetServerUrl, so this line does not throw for registry errors.
-            _sesuClient = new ApiClient(new HttpClient { BaseAddress = new Uri(GetServerUrl(NotificationServer.FromRegistry)) });
-            // _sesuApi is static, so every SesuConnect instance shares it, and the most recently
-            // created or re-proxied instance decides which client it uses.
+            // The constructor gives the registry choice, and GetUpdates rebuilds the client when
+            // it is given another server. A failed registry read falls back to production inside
+            // GetServerUrl, so the constructor does not throw for registry errors.
+            var handler = new HttpClientHandler { DefaultProxyCredentials = _sesuProxyDescription?.ProxyCredential };
+            if (!string.IsNullOrEmpty(_sesuProxyDescription?.ProxyAddress))
+            {
+                handler.Proxy = new WebProxy(_sesuProxyDescription.ProxyAddress) { Credentials = _sesuProxyDescription.ProxyCredential };
+            }
+            _httpClient = new HttpClient(handler) { BaseAddress = new Uri(serverUrl) };
+            _sesuClient = new ApiClient(_httpClient);
+            // _sesuApi belongs to this instance, so each SesuConnect uses its own client.
             _sesuApi = new CollectionApi(_sesuClient);
             // Plugins are loaded after the CollectionApi is built on the same client. Both are
             // needed before GetNodeList is called.
@@ -193,9 +206,13 @@ namespace JaldeMex.SesuBrick.DAD
 
             string twoLetterISOLanguageName = VerifyNotNull(cultureInfo);
 
-            // serverUrl is used only for log lines and exception hosts. The request itself goes to
-            // the base address fixed in CreateInstance.
+            // The request goes to serverUrl: a client made for another server is rebuilt on it.
             string serverUrl = GetServerUrl(notificationServer);
+            if (_httpClient.BaseAddress.ToString() != serverUrl)
+            {
+                ClearInstance();
+                CreateInstance(serverUrl);
+            }
 
             var updates = new Collection<ISesuUpdate>();
 
@@ -340,7 +357,7 @@ namespace JaldeMex.SesuBrick.DAD
         /// Verifies supplied value has something and throws if not
         /// </summary>
         /// <param name="cultureInfo">Value that must not be null.</param>
-        /// <returns>Returns language from the current culture</returns>
+        /// <returns>Returns language of the given culture</returns>
         private static string VerifyNotNull(CultureInfo cultureInfo)
         {
             if (cultureInfo == null)
@@ -348,9 +365,7 @@ namespace JaldeMex.SesuBrick.DAD
                 throw new ArgumentNullException(StringTable.GetString27(), StringTable.GetString28());
             }
 
-            // This returns the current thread culture's language, not the language of the
-            // argument, so the argument only has to be non-null.
-            return CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
+            return cultureInfo.TwoLetterISOLanguageName;
         }
 
         /// <summary>
@@ -487,8 +502,8 @@ namespace JaldeMex.SesuBrick.DAD
         {
             if (_sesuClient != null)
             {
-                // Only the reference is dropped here. The HttpClient is not disposed, and the
-                // static _sesuApi still refers to the old client.
+                // The HttpClient is disposed with the reference; CreateInstance makes a new one.
+                _httpClient.Dispose();
                 _sesuClient = null;
             }
         }

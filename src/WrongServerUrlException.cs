@@ -40,7 +40,7 @@ namespace JaldeMex.SesuBrick.DAD
         /// </summary>
         /// <param name="serializationInfo">serializationInfo</param>
         /// <param name="streamingContext">streamingContext</param>
-        protected WrongServerUrlException(SerializationInfo serializationInfo, StreamingContext streamingContext) : base(serializationInfo, streamingContext) { }
+        protected WrongServerUrlException(SerializationInfo serializationInfo, StreamingContext streamingContext) : base(serializationInfo, streamingContext) { Server = serializationInfo.GetString(nameof(Server)); }
 
         /// <summary>
         /// overiding the GetObjectData of Exception to allow remoting serilaisation
@@ -48,9 +48,8 @@ namespace JaldeMex.SesuBrick.DAD
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, SerializationFormatter = true)]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            // Only the base state is written, so Server is not preserved and is null after
-            // deserialization.
             base.GetObjectData(info, context);
+            info.AddValue(nameof(Server), Server);
         }
     }
 }

@@ -117,7 +117,8 @@ namespace JaldeMex.SesuBrick.DAD.Tests
         {
             var update = Watch("runnable");
 
-            update.StartDownload(_folder, string.Empty, null, true);
+            // Under another name than the address's, which the brick checks and runs.
+            update.StartDownload(_folder, "Renamed.exe", null, true);
             WaitForClosingStage();
 
             Assert.Equal("DAD_DOWNLOAD_END DAD_EXECUTION_START WORKER_ENDING", Stages(_events.Count(e => e.Stage == DownloadStage.DAD_DOWNLOADING)));
@@ -170,6 +171,10 @@ namespace JaldeMex.SesuBrick.DAD.Tests
             Assert.NotNull(_events.Single(e => e.Stage == DownloadStage.WORKER_EXCEPTION).Exc);
             Assert.DoesNotContain("DAD_DOWNLOAD_END", Stages());
             Assert.StartsWith("Download failure", update.ErrorsDuringLastDownload);
+
+            // Also when the file was to be run.
+            update.StartDownload(_folder, string.Empty, null, true);
+            WaitForClosingStage();
         }
 
         [Fact]

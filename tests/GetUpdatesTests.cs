@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -111,15 +113,18 @@ namespace JaldeMex.SesuBrick.DAD.Tests
         }
 
         [Fact]
-        public void TitleFallsBackToTheDefaultLanguage()
+        public void TitleIsInTheCultureAskedForOrTheDefaultLanguage()
         {
             var culture = Thread.CurrentThread.CurrentCulture;
             try
             {
+                // The thread's culture has the title, but the culture asked for decides.
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
-                Assert.Equal("Mise à jour publiée", GetUpdate("released").Title);
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                Assert.Equal("Released update", GetUpdate("released").Title);
+                using (var connect = new SesuConnect())
+                {
+                    Assert.Equal("Mise à jour publiée", connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production, new CultureInfo("fr-FR")).Single(update => update.Id == "released").Title);
+                    Assert.Equal("Released update", connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production, new CultureInfo("de-DE")).Single(update => update.Id == "released").Title);
+                }
             }
             finally
             {
@@ -143,8 +148,41 @@ namespace JaldeMex.SesuBrick.DAD.Tests
             using (BrickRegistry.SetMachineServer(Constants.PreProdKey))
             using (var connect = new SesuConnect())
             {
+                // The server asked for decides, not the registry.
+                Assert.Contains(connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production), update => update.Id == "released");
                 var exception = Assert.Throws<WrongServerUrlException>(() => connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.FromRegistry));
                 Assert.Equal(Constants.PreProductionDADUrl, exception.Message.Substring(0, Constants.PreProductionDADUrl.Length));
+            }
+        }
+
+        [Fact]
+        public void RequestsGoThroughTheProxy()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            try
+            {
+                using (var connect = new SesuConnect())
+                {
+                    connect.SesuProxyDescription = new ProxyDescription { ProxyAddress = "http://localhost:" + ((IPEndPoint)proxy.LocalEndpoint).Port };
+                    string request = null;
+                    var proxyThread = new Thread(() =>
+                    {
+                        using (var client = proxy.AcceptTcpClient())
+                        {
+                            request = new StreamReader(client.GetStream()).ReadLine();
+                        }
+                    });
+                    proxyThread.Start();
+
+                    Assert.ThrowsAny<Exception>(() => connect.GetUpdates(Product, Constants.ProductVersion_1_0));
+                    Assert.True(proxyThread.Join(TimeSpan.FromSeconds(30)), "The proxy was not asked");
+                    Assert.StartsWith("CONNECT sw.download.example:443 ", request);
+                }
+            }
+            finally
+            {
+                proxy.Stop();
             }
         }
     }
