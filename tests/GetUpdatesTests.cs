@@ -16,17 +16,18 @@ namespace JaldeMex.SesuBrick.DAD.Tests
     {
         internal static readonly Guid Product = Constants.ProductCodeGuiUnitTestProduct1;
 
-        internal static ISesuUpdate[] GetUpdates()
+        internal static ISesuUpdate[] GetUpdates(CultureInfo culture = null)
         {
             using (var connect = new SesuConnect())
             {
-                return connect.GetUpdates(Product, Constants.ProductVersion_1_0).ToArray();
+                var updates = culture == null ? connect.GetUpdates(Product, Constants.ProductVersion_1_0) : connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production, culture);
+                return updates.ToArray();
             }
         }
 
-        internal static ISesuUpdate GetUpdate(string id)
+        internal static ISesuUpdate GetUpdate(string id, CultureInfo culture = null)
         {
-            return GetUpdates().Single(update => update.Id == id);
+            return GetUpdates(culture).Single(update => update.Id == id);
         }
 
         private static string[] Ids()
@@ -120,11 +121,8 @@ namespace JaldeMex.SesuBrick.DAD.Tests
             {
                 // The thread's culture has the title, but the culture asked for decides.
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
-                using (var connect = new SesuConnect())
-                {
-                    Assert.Equal("Mise à jour publiée", connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production, new CultureInfo("fr-FR")).Single(update => update.Id == "released").Title);
-                    Assert.Equal("Released update", connect.GetUpdates(Product, Constants.ProductVersion_1_0, NotificationServer.Production, new CultureInfo("de-DE")).Single(update => update.Id == "released").Title);
-                }
+                Assert.Equal("Mise à jour publiée", GetUpdate("released", new CultureInfo("fr-FR")).Title);
+                Assert.Equal("Released update", GetUpdate("released", new CultureInfo("de-DE")).Title);
             }
             finally
             {
