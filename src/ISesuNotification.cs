@@ -1,5 +1,4 @@
 using System;
-using system = System;
 namespace JaldeMex.SesuBrick.DAD
 {
     /// <summary>
@@ -56,7 +55,7 @@ namespace JaldeMex.SesuBrick.DAD
         /// <summary>
         /// Gets the date when the file was published.
         /// </summary>
-        system::DateTime AvailabilityDate { get; }
+        DateTime AvailabilityDate { get; }
 
         /// <summary>
         /// Gets the URL address of the additional help material for this notification
