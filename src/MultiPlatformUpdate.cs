@@ -39,13 +39,13 @@ namespace JaldeMex.SesuBrick.DAD
         /// Hash string of the update file coming from server.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string _shaHashDigitalSignature;
+        private string _fileHashDigitalSignature;
 
         /// <summary>
         /// Hash string of the update file coming from server.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string _shaDigitalSignature;
+        private string _sha256DigitalSignature;
 
         /// <summary>
         /// Hash string of the update file coming from server.
@@ -298,8 +298,8 @@ namespace JaldeMex.SesuBrick.DAD
                 if (model.Signatures.TryGetValue(WhiteListCert.CertificateThumbprint, out var token))
                 {
                     var signingCertificate = VerifySignature(token, payload);
-                    (var validCerts, var revokedListCerts) = GetSigningCertificatesRecursive(signingCertificate);
-                    if (revokedListCerts.ToList().Contains(token))
+                    (var validCerts, var revokedSignatures) = GetSigningCertificatesRecursive(signingCertificate);
+                    if (revokedSignatures.ToList().Contains(token))
                     {
                         throw new Exception($"Signature {token} has been revoked.");
                     }
@@ -364,7 +364,7 @@ namespace JaldeMex.SesuBrick.DAD
             RevocationList currentRevocationList;
             var certificates = new HashSet<X509Certificate2>();
             var revokedCertificates = new HashSet<string>();
-            var patchSignatures = new HashSet<string>();
+            var revokedSignatures = new HashSet<string>();
             var payloadGenerator = new PayloadGenerator();
             for (var i = 0; i < WhiteListCert.CertificateCheckLimit; ++i)
             {
@@ -375,7 +375,7 @@ namespace JaldeMex.SesuBrick.DAD
                 {
                     payload = payloadGenerator.GeneratePayload(currentRevocationList, new SignaturePolicy() { ExcludedElements = WhiteListCert.SecondaryCertificateList });
                     var parentCertificate = VerifySignature(cert_signature, payload);
-                    if (!HasTheSameThumbPrintAndSubject(parentCertificate, WhiteListCert.SecondaryCertificateMap))
+                    if (!HasPinnedThumbprintAndPublicKey(parentCertificate, WhiteListCert.SecondaryCertificateMap))
                     {
                         throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been signed by a parent certificate issued by an untrust issuer. Certificate thumbprint: {parentCertificate.GetCertHashString()}");
                     }
@@ -385,7 +385,7 @@ namespace JaldeMex.SesuBrick.DAD
                     throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been revoked. Revocation list does not contain signature {WhiteListCert.CertificateSubject} since it is untrusted.");
                 }
 
-                patchSignatures.UnionWith(currentRevocationList.RevokedSignatures);
+                revokedSignatures.UnionWith(currentRevocationList.RevokedSignatures);
                 revokedCertificates.UnionWith(currentRevocationList.RevokedCertificates);
                 certificates.Add(currentCert);
                 if (certificates.Any(certificate => revokedCertificates.Contains(certificate.GetCertHashString())))
@@ -393,7 +393,7 @@ namespace JaldeMex.SesuBrick.DAD
                     throw new Exception($"[dad-integrity] Invalid signature chain. Certificate {cert.GetCertHashString()}.");
                 }
 
-                if (HasTheSameThumbPrintAndSubject(currentCert, WhiteListCert.CertificateMap)) return new Tuple<HashSet<X509Certificate2>, HashSet<string>>(certificates, patchSignatures);
+                if (HasPinnedThumbprintAndPublicKey(currentCert, WhiteListCert.CertificateMap)) return new Tuple<HashSet<X509Certificate2>, HashSet<string>>(certificates, revokedSignatures);
                 if (currentCert.IssuerName.Name == currentCert.SubjectName.Name)
                 {
                     throw new Exception($"Chain Not Valid! Certificate {currentCert.GetCertHashString()} is self-signed.");
@@ -431,14 +431,14 @@ namespace JaldeMex.SesuBrick.DAD
         /// <summary>
         /// Verify the pinned certificate
         /// </summary>
-        private bool HasTheSameThumbPrintAndSubject(X509Certificate2 cert, Dictionary<string, string> thumprintToPublicKey)
+        private bool HasPinnedThumbprintAndPublicKey(X509Certificate2 cert, Dictionary<string, string> thumbprintToPublicKey)
         {
             if (cert == null)
                 return false;
 
             var thumbprint = cert.GetCertHashString().ToUpperInvariant();
             var publickey = cert.GetPublicKeyString().ToUpperInvariant();
-            if (!thumprintToPublicKey.TryGetValue(thumbprint, out var publicKeyFromPin) || publicKeyFromPin.ToUpperInvariant() != publickey)
+            if (!thumbprintToPublicKey.TryGetValue(thumbprint, out var publicKeyFromPin) || publicKeyFromPin.ToUpperInvariant() != publickey)
             {
                 return false;
             }
@@ -503,19 +503,19 @@ namespace JaldeMex.SesuBrick.DAD
         /// </summary>
         private void StoreIndividualSignature(Node model)
         {
-            var excluedElements = new Dictionary<CoreSecurityType, String>();
+            var fileHashes = new Dictionary<CoreSecurityType, String>();
             foreach (var file in model.Files)
             {
                 if (!_engine.SecurityType.ContainsKey(model.NodeId))
                 {
                     foreach (var store in file.Security)
                     {
-                        if (!excluedElements.ContainsKey(store.Key))
+                        if (!fileHashes.ContainsKey(store.Key))
                         {
-                            excluedElements.Add(store.Key, store.Value.ToString());
+                            fileHashes.Add(store.Key, store.Value.ToString());
                         }
                     }
-                    _engine.SecurityType.Add(model.NodeId, excluedElements);
+                    _engine.SecurityType.Add(model.NodeId, fileHashes);
                 }
             }
         }
@@ -527,21 +527,21 @@ namespace JaldeMex.SesuBrick.DAD
         {
             string url = null;
 
-            var requiredArchitectureAsString = Get_ArchitectureValue_For_Platform(platform);
+            var requiredArchitectureAsString = GetArchitectureValueForPlatform(platform);
 
-            string YN_ID_with_the_fitting_architecture = null;
-            long ULCFileSizeAssociatedWithArchitecture = 0;
+            string fileIdWithFittingArchitecture = null;
+            long fileSizeWithFittingArchitecture = 0;
 
             foreach (var fileDescriptor in _model.Files)
             {
                 if (fileDescriptor.Metadata.ContainsKey(FileDescConstants.MetaDataKeyArchitecture) &&
                     fileDescriptor.Metadata[FileDescConstants.MetaDataKeyArchitecture].ToString().Contains(requiredArchitectureAsString))
                 {
-                    YN_ID_with_the_fitting_architecture = fileDescriptor.Id;
-                    ULCFileSizeAssociatedWithArchitecture = fileDescriptor.Size;
-                    if (_model.Urls.ContainsKey(YN_ID_with_the_fitting_architecture))
+                    fileIdWithFittingArchitecture = fileDescriptor.Id;
+                    fileSizeWithFittingArchitecture = fileDescriptor.Size;
+                    if (_model.Urls.ContainsKey(fileIdWithFittingArchitecture))
                     {
-                        url = _model.Urls[YN_ID_with_the_fitting_architecture].Url;
+                        url = _model.Urls[fileIdWithFittingArchitecture].Url;
                         RetrieveAssociatedDigitalSignature(fileDescriptor);
                         GetMediaType(FileDescConstants.MetaDataKeyMediaType, fileDescriptor);
 
@@ -558,7 +558,7 @@ namespace JaldeMex.SesuBrick.DAD
 
             try
             {
-                SetDownloadUrlAndDownloadSize(url, ULCFileSizeAssociatedWithArchitecture);
+                SetDownloadUrlAndDownloadSize(url, fileSizeWithFittingArchitecture);
             }
             catch (Exception ex)
             {
@@ -612,12 +612,12 @@ namespace JaldeMex.SesuBrick.DAD
 
             if (fileDescriptor.Security.ContainsKey(CoreSecurityType.Sha256))
             {
-                _shaDigitalSignature = fileDescriptor.Security[CoreSecurityType.Sha256].ToString();
+                _sha256DigitalSignature = fileDescriptor.Security[CoreSecurityType.Sha256].ToString();
             }
 
             if (fileDescriptor.Security.ContainsKey(CoreSecurityType.File))
             {
-                _shaHashDigitalSignature = fileDescriptor.Security[CoreSecurityType.File].ToString();
+                _fileHashDigitalSignature = fileDescriptor.Security[CoreSecurityType.File].ToString();
             }
         }
 
@@ -625,7 +625,7 @@ namespace JaldeMex.SesuBrick.DAD
         /// Gets the architecture value for the install file that the client can download/install
         /// </summary>
         /// <param name="platform">Platform that we are doing SeSu for -- let's say 32bit/64bit</param>
-        private static string Get_ArchitectureValue_For_Platform(Platform platform)
+        private static string GetArchitectureValueForPlatform(Platform platform)
         {
             string requiredArchitectureAsString;
             switch (platform)
@@ -1024,7 +1024,7 @@ namespace JaldeMex.SesuBrick.DAD
         private string GetTranslation(Dictionary<string, string> translations)
         {
             var defaultMsg = "Translation not found in L10NRecords or Concrete CXn!";
-            string _defaultValue = StringTable.GetString95();
+            string defaultLanguage = StringTable.GetString95();
             var retValue = defaultMsg;
 
             if (translations == null)
@@ -1035,9 +1035,9 @@ namespace JaldeMex.SesuBrick.DAD
             {
                 retValue = translations[_language];
             }
-            else if (translations.ContainsKey(_defaultValue))
+            else if (translations.ContainsKey(defaultLanguage))
             {
-                retValue = translations[_defaultValue];
+                retValue = translations[defaultLanguage];
             }
             else
             {
@@ -1179,14 +1179,14 @@ namespace JaldeMex.SesuBrick.DAD
         /// <param name="eventArguments">Unused.</param>
         private void Engine_FinishedEvent(object sender, EventArgs eventArguments)
         {
-            var isDasDownloadInSuccess = true;
+            var isDownloadSuccessful = true;
 
             //--- first check for exceptions in DownloadBrick -------------------
             if (!_engine.IsLocalFileReadyToUse)
             {
                 // if not then it isn't necessary to got further please see below
                 Log.Error("SeSu was not able to fully download the update. (note: don't forget to check SR ticket in SDK)");
-                isDasDownloadInSuccess = false;
+                isDownloadSuccessful = false;
             }
             else
             {
@@ -1206,7 +1206,7 @@ namespace JaldeMex.SesuBrick.DAD
                     catch (Exception ex)
                     {
                         Log.Error(ex, "Exception while moving the downloaded file to " + LastTriedDownloadPath);
-                        isDasDownloadInSuccess = false;
+                        isDownloadSuccessful = false;
                     }
                 }
             }
@@ -1223,26 +1223,26 @@ namespace JaldeMex.SesuBrick.DAD
                     var dpeaEx = new DownloadProgressEventArgs(DownloadStage.WORKER_EXCEPTION, -1, -1, exception);
                     DownloadProgress(this, dpeaEx);
                 }
-                isDasDownloadInSuccess = false;
+                isDownloadSuccessful = false;
             }
 
             //--- last check: if integrity is damaged discard file --------------
-            if (isDasDownloadInSuccess)
+            if (isDownloadSuccessful)
             {
                 var sha512ControlResult = CompareAllDigitalSignature(_sha512DigitalSignature, out var sha512LocalFile, ref exception);
                 var sha1ControlResult = CompareAllDigitalSignature(_sha1DigitalSignature, out var sha1LocalFile, ref exception);
-                var shaControlResult = CompareAllDigitalSignature(_shaDigitalSignature, out var shaLocalFile, ref exception);
-                var shaHashControlResult = CompareAllDigitalSignature(_shaHashDigitalSignature, out var shaHashLocalFile, ref exception);
+                var sha256ControlResult = CompareAllDigitalSignature(_sha256DigitalSignature, out var sha256LocalFile, ref exception);
+                var fileHashControlResult = CompareAllDigitalSignature(_fileHashDigitalSignature, out var fileHashLocalFile, ref exception);
                 var sha1FileControlResult = CompareAllDigitalSignature(sha1File, out var sha1FileLocalFile, ref exception);
 
                 if (IsHashMismatch(_sha512DigitalSignature, sha512ControlResult)
                     || IsHashMismatch(_sha1DigitalSignature, sha1ControlResult)
-                    || IsHashMismatch(_shaDigitalSignature, shaControlResult)
-                    || IsHashMismatch(_shaHashDigitalSignature, shaHashControlResult)
+                    || IsHashMismatch(_sha256DigitalSignature, sha256ControlResult)
+                    || IsHashMismatch(_fileHashDigitalSignature, fileHashControlResult)
                     || IsHashMismatch(sha1File, sha1FileControlResult))
                 {
                     Log.Debug($"Failure in too much signature comparisons for the file {LastTriedDownloadPath}");
-                    isDasDownloadInSuccess = false;
+                    isDownloadSuccessful = false;
                     if (!SharedBrickHelpers.KeepFilesWithBadSignature())
                     {
                         try
@@ -1270,7 +1270,7 @@ namespace JaldeMex.SesuBrick.DAD
             //--- if there's no problem then raise the event for everybody ------
             if (DownloadProgress != null)
             {
-                if (!_downloadCancelRequested & isDasDownloadInSuccess)
+                if (!_downloadCancelRequested & isDownloadSuccessful)
                 {
                     var dpeaEnd = new DownloadProgressEventArgs(DownloadStage.DAD_DOWNLOAD_END, -1, -1, null);
                     DownloadProgress.Invoke(this, dpeaEnd);
@@ -1283,10 +1283,10 @@ namespace JaldeMex.SesuBrick.DAD
                 {
                     dpeaOverallEnd.SetStage(DownloadStage.WORKER_DOWNLOAD_CANCELLED);
                     _downloadCancelRequested = false;
-                    isDasDownloadInSuccess = false;
+                    isDownloadSuccessful = false;
                     DownloadProgress.Invoke(this, dpeaOverallEnd);
                 }
-                else if (!_executeAfterDownload || !isDasDownloadInSuccess)
+                else if (!_executeAfterDownload || !isDownloadSuccessful)
                 {
                     DownloadProgress.Invoke(this, dpeaOverallEnd);
                 }
@@ -1297,7 +1297,7 @@ namespace JaldeMex.SesuBrick.DAD
             }
 
             //--- if wanted start the downloaded file -----
-            if (_executeAfterDownload && isDasDownloadInSuccess)
+            if (_executeAfterDownload && isDownloadSuccessful)
             {
                 Log.Debug("Checking integrity of the downloaded file");
                 if (_engine.IntegrityCheck(LastTriedDownloadPath))
@@ -1494,8 +1494,8 @@ namespace JaldeMex.SesuBrick.DAD
                 var hashAlgorithm = CreateHashAlgorithm(securityHash);
                 try
                 {
-                    var paquid = hashAlgorithm.ComputeHash(fs);
-                    localFileHash = BitConverter.ToString(paquid).Replace("-", string.Empty);
+                    var hash = hashAlgorithm.ComputeHash(fs);
+                    localFileHash = BitConverter.ToString(hash).Replace("-", string.Empty);
                     if (!securityHash.Equals(localFileHash, StringComparison.OrdinalIgnoreCase))
                     {
                         Log.Error("Hash signature comparison failed: expected " + securityHash + " but found " + localFileHash);
