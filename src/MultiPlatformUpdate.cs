@@ -672,8 +672,7 @@ namespace JaldeMex.SesuBrick.DAD
         {
             get
             {
-                var value = GetTranslation(_packageData.DisplayName);
-                return value;
+                return GetTranslation(_packageData.DisplayName);
             }
         }
         /// <summary>
@@ -762,8 +761,7 @@ namespace JaldeMex.SesuBrick.DAD
         {
             get
             {
-                var value = GetTranslation(_packageData.Description);
-                return value;
+                return GetTranslation(_packageData.Description);
             }
         }
 
@@ -796,8 +794,7 @@ namespace JaldeMex.SesuBrick.DAD
         {
             get
             {
-                var value = GetTranslation(_packageData.AdditionalInfoUrl);
-                return value;
+                return GetTranslation(_packageData.AdditionalInfoUrl);
             }
         }
 
@@ -897,8 +894,7 @@ namespace JaldeMex.SesuBrick.DAD
         {
             get
             {
-                var value = GetTranslation(_packageData.InstallationInstruction);
-                return value;
+                return GetTranslation(_packageData.InstallationInstruction);
             }
         }
 
@@ -1586,7 +1582,7 @@ namespace JaldeMex.SesuBrick.DAD
             }
 
             var visibilityInPercentage = _packageData.VisibilityInPercent;
-            if (retValue && visibilityInPercentage < 100 && IsInVisibilityRollout(visibilityInPercentage) != true)
+            if (retValue && visibilityInPercentage < 100 && !IsInVisibilityRollout(visibilityInPercentage))
             {
                  Log.Information($"Visibility in percentage: [{visibilityInPercentage}]. BrickId is not eligible to receive this notification");
                  retValue = false;
@@ -1622,11 +1618,11 @@ namespace JaldeMex.SesuBrick.DAD
                         subKey.SetValue(VisibilityRegistryEntryName, randomValue.ToString());
 
                         //If the %population is greater than random value, this means view on-prem notification.
-                        recommendedSDKParticipationStatus = visibilityInPercentage > randomValue ? true : false;
+                        recommendedSDKParticipationStatus = visibilityInPercentage > randomValue;
                     }
                     else if (int.TryParse(getValueforTotalPopulationGroup, out var selectedPopulationGroup))
                     {
-                        recommendedSDKParticipationStatus = visibilityInPercentage > selectedPopulationGroup ? true : false;
+                        recommendedSDKParticipationStatus = visibilityInPercentage > selectedPopulationGroup;
 
                     }
                     else
