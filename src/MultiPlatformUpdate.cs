@@ -293,9 +293,9 @@ namespace JaldeMex.SesuBrick.DAD
         {
             try
             {
-                var payloadGenrator = new PayloadGenerator();
-                var payload = payloadGenrator.GeneratePayload(model, new SignaturePolicy() { ExcludedElements = WhiteListCert.CertificateList });
-                if (model.Signatures.TryGetValue(WhiteListCert.CertificateThumbprint, out var token))
+                var payloadGenerator = new PayloadGenerator();
+                var payload = payloadGenerator.GeneratePayload(model, new SignaturePolicy() { ExcludedElements = WhiteListCert.MetadataExcludedElements });
+                if (model.Signatures.TryGetValue(WhiteListCert.MetadataSignatureKey, out var token))
                 {
                     var signingCertificate = VerifySignature(token, payload);
                     (var validCerts, var revokedSignatures) = GetSigningCertificatesRecursive(signingCertificate);
@@ -366,23 +366,23 @@ namespace JaldeMex.SesuBrick.DAD
             var revokedCertificates = new HashSet<string>();
             var revokedSignatures = new HashSet<string>();
             var payloadGenerator = new PayloadGenerator();
-            for (var i = 0; i < WhiteListCert.CertificateCheckLimit; ++i)
+            for (var i = 0; i < WhiteListCert.MaxCertificateChainLength; ++i)
             {
                 currentRevocationList = GetRevocationList(currentCert.GetCertHashString());
 
                 string payload;
-                if (currentRevocationList.Signatures.TryGetValue(WhiteListCert.CertificateSubject, out var cert_signature))
+                if (currentRevocationList.Signatures.TryGetValue(WhiteListCert.RevocationListSignatureKey, out var cert_signature))
                 {
-                    payload = payloadGenerator.GeneratePayload(currentRevocationList, new SignaturePolicy() { ExcludedElements = WhiteListCert.SecondaryCertificateList });
+                    payload = payloadGenerator.GeneratePayload(currentRevocationList, new SignaturePolicy() { ExcludedElements = WhiteListCert.RevocationListExcludedElements });
                     var parentCertificate = VerifySignature(cert_signature, payload);
-                    if (!HasPinnedThumbprintAndPublicKey(parentCertificate, WhiteListCert.SecondaryCertificateMap))
+                    if (!HasPinnedThumbprintAndPublicKey(parentCertificate, WhiteListCert.RevocationListSignerPins))
                     {
                         throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been signed by a parent certificate issued by an untrust issuer. Certificate thumbprint: {parentCertificate.GetCertHashString()}");
                     }
                 }
                 else
                 {
-                    throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been revoked. Revocation list does not contain signature {WhiteListCert.CertificateSubject} since it is untrusted.");
+                    throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been revoked. Revocation list does not contain signature {WhiteListCert.RevocationListSignatureKey} since it is untrusted.");
                 }
 
                 revokedSignatures.UnionWith(currentRevocationList.RevokedSignatures);
@@ -393,7 +393,7 @@ namespace JaldeMex.SesuBrick.DAD
                     throw new Exception($"[dad-integrity] Invalid signature chain. Certificate {cert.GetCertHashString()}.");
                 }
 
-                if (HasPinnedThumbprintAndPublicKey(currentCert, WhiteListCert.CertificateMap)) return new Tuple<HashSet<X509Certificate2>, HashSet<string>>(certificates, revokedSignatures);
+                if (HasPinnedThumbprintAndPublicKey(currentCert, WhiteListCert.RootCertificatePins)) return new Tuple<HashSet<X509Certificate2>, HashSet<string>>(certificates, revokedSignatures);
                 if (currentCert.IssuerName.Name == currentCert.SubjectName.Name)
                 {
                     throw new Exception($"Chain Not Valid! Certificate {currentCert.GetCertHashString()} is self-signed.");
@@ -402,7 +402,7 @@ namespace JaldeMex.SesuBrick.DAD
                 currentCert = GetSignerCertificateFromBackend(currentCert.IssuerName.Name);
             }
 
-            throw new Exception(string.Format("Certificate chain for {0} cannot be retrived, more than {1} certificates has been signed other certificates.", cert.GetCertHashString(), WhiteListCert.CertificateCheckLimit));
+            throw new Exception(string.Format("Certificate chain for {0} cannot be retrived, more than {1} certificates has been signed other certificates.", cert.GetCertHashString(), WhiteListCert.MaxCertificateChainLength));
         }
 
         /// <summary>
@@ -480,7 +480,7 @@ namespace JaldeMex.SesuBrick.DAD
             _signatureApi = new SignatureApi(new ApiClient
                 (new HttpClient { BaseAddress = new Uri(SesuConnect.GetServerUrl(NotificationServer.FromRegistry)) }));
             var downloadedRevocationList = Task.Run(async () => await _signatureApi.GetRevocationListAsync(thumbprint)).Result;
-            if (downloadedRevocationList.Signatures.TryGetValue(WhiteListCert.CertificateSubject, out string token))
+            if (downloadedRevocationList.Signatures.TryGetValue(WhiteListCert.RevocationListSignatureKey, out string token))
             {
                 try
                 {

@@ -8,18 +8,18 @@ namespace JaldeMex.SesuBrick.DAD
     public static class WhiteListCert
     {
         /// <summary>
-        /// Trusted addresses and their descriptions
+        /// Thumbprints of the trusted root certificates and their public keys; a signing chain ends at one of them.
         /// </summary>
-        internal static readonly Dictionary<string, string> CertificateMap = new Dictionary<string, string>()
+        internal static readonly Dictionary<string, string> RootCertificatePins = new Dictionary<string, string>()
         {
             { StringTable.GetString43(), StringTable.GetString44() },
             { StringTable.GetString45(), StringTable.GetString46() }
         };
 
         /// <summary>
-        /// Trusted notification servers
+        /// Node elements left out of the payload that the metadata signature covers.
         /// </summary>
-        internal static readonly List<string> CertificateList = new List<string>()
+        internal static readonly List<string> MetadataExcludedElements = new List<string>()
         {
             StringTable.GetString47(),
             StringTable.GetString48(),
@@ -29,35 +29,35 @@ namespace JaldeMex.SesuBrick.DAD
         };
 
         /// <summary>
-        /// Trusted certificate information
+        /// Key of the metadata signature among a node's signatures.
         /// </summary>
-        internal static readonly string CertificateThumbprint = StringTable.GetString52();
+        internal static readonly string MetadataSignatureKey = StringTable.GetString52();
 
         /// <summary>
-        /// Further trusted certificate information
+        /// Thumbprints and public keys of the certificates trusted to sign revocation lists.
         /// </summary>
-        internal static readonly Dictionary<string, string> SecondaryCertificateMap = new Dictionary<string, string>()
+        internal static readonly Dictionary<string, string> RevocationListSignerPins = new Dictionary<string, string>()
         {
             { StringTable.GetString53(), StringTable.GetString54() },
             { StringTable.GetString55(), StringTable.GetString56() }
         };
 
         /// <summary>
-        /// Further trusted servers
+        /// Revocation list elements left out of the payload that its signature covers.
         /// </summary>
-        internal static readonly List<string> SecondaryCertificateList = new List<string>()
+        internal static readonly List<string> RevocationListExcludedElements = new List<string>()
         {
             StringTable.GetString48()
         };
 
         /// <summary>
-        /// Sub-string for certificate validation
+        /// Key of the issuer's signature among a revocation list's signatures.
         /// </summary>
-        internal static readonly string CertificateSubject = StringTable.GetString57();
+        internal static readonly string RevocationListSignatureKey = StringTable.GetString57();
 
         /// <summary>
-        /// Limit used by certificate checks
+        /// Most certificates walked up a signing chain before it is refused.
         /// </summary>
-        internal static readonly int CertificateCheckLimit = 10;
+        internal static readonly int MaxCertificateChainLength = 10;
     }
 }
