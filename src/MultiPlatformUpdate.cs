@@ -371,10 +371,10 @@ namespace JaldeMex.SesuBrick.DAD
                 currentRevocationList = GetRevocationList(currentCert.GetCertHashString());
 
                 string payload;
-                if (currentRevocationList.Signatures.TryGetValue(WhiteListCert.RevocationListSignatureKey, out var cert_signature))
+                if (currentRevocationList.Signatures.TryGetValue(WhiteListCert.RevocationListSignatureKey, out var revocationListSignature))
                 {
                     payload = payloadGenerator.GeneratePayload(currentRevocationList, new SignaturePolicy() { ExcludedElements = WhiteListCert.RevocationListExcludedElements });
-                    var parentCertificate = VerifySignature(cert_signature, payload);
+                    var parentCertificate = VerifySignature(revocationListSignature, payload);
                     if (!HasPinnedThumbprintAndPublicKey(parentCertificate, WhiteListCert.RevocationListSignerPins))
                     {
                         throw new Exception($"[dad-integrity] Certificate with thumbprint {currentCert.GetCertHashString()} has been signed by a parent certificate issued by an untrust issuer. Certificate thumbprint: {parentCertificate.GetCertHashString()}");
@@ -410,10 +410,10 @@ namespace JaldeMex.SesuBrick.DAD
         /// </summary>
         private X509Certificate2 GetSignerCertificateFromBackend(string subject)
         {
-            if (_cachedSigningCertificates.TryGetValue(subject, out var cert_valid))
+            if (_cachedSigningCertificates.TryGetValue(subject, out var cachedEntry))
             {
-                (var cert, var valid_date) = cert_valid;
-                if (DateTime.UtcNow < valid_date)
+                (var cert, var validUntil) = cachedEntry;
+                if (DateTime.UtcNow < validUntil)
                 {
                     return cert;
                 }
@@ -1599,7 +1599,7 @@ namespace JaldeMex.SesuBrick.DAD
         internal bool IsInVisibilityRollout(int visibilityInPercentage)
         {
             RegistryKey baseKey = null, subKey = null;
-            var recommendedSDKParticipationStatus = false;
+            var isInRollout = false;
 
             try {
 
@@ -1618,11 +1618,11 @@ namespace JaldeMex.SesuBrick.DAD
                         subKey.SetValue(VisibilityRegistryEntryName, randomValue.ToString());
 
                         //If the %population is greater than random value, this means view on-prem notification.
-                        recommendedSDKParticipationStatus = visibilityInPercentage > randomValue;
+                        isInRollout = visibilityInPercentage > randomValue;
                     }
                     else if (int.TryParse(getValueforTotalPopulationGroup, out var selectedPopulationGroup))
                     {
-                        recommendedSDKParticipationStatus = visibilityInPercentage > selectedPopulationGroup;
+                        isInRollout = visibilityInPercentage > selectedPopulationGroup;
 
                     }
                     else
@@ -1645,7 +1645,7 @@ namespace JaldeMex.SesuBrick.DAD
                 baseKey?.Dispose();
             }
 
-            return recommendedSDKParticipationStatus;
+            return isInRollout;
         }
     }
 }

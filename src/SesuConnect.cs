@@ -324,12 +324,12 @@ namespace JaldeMex.SesuBrick.DAD
             string deliveryChannel = string.Empty;
             // A missing file is not an error. Read or permission failures are logged, and the
             // method then returns empty, which means released updates only.
-            string DataPath = StringTable.GetString25();
+            string deliveryChannelFilePath = StringTable.GetString25();
             try
             {
-                if (File.Exists(DataPath))
+                if (File.Exists(deliveryChannelFilePath))
                 {
-                    deliveryChannel = File.ReadAllText(DataPath);
+                    deliveryChannel = File.ReadAllText(deliveryChannelFilePath);
                 }
             }
             catch (Exception e)
